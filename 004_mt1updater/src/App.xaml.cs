@@ -1,0 +1,12 @@
+using cf_firmware_update_controller;
+using cf_firmware_update_controller.Exceptions;
+using mt1_updater.Devices;
+using System.Windows;
+using System.Windows.Media.Animation;
+
+namespace mt1_updater
+{
+    public partial class App : Application
+    {
+    }
+}
