@@ -1,6 +1,4 @@
 using cf_firmware_update_controller;
-using cf_firmware_update_controller.Exceptions;
-using mt1_updater.Devices;
 using System.Windows;
 using System.Windows.Media.Animation;
 

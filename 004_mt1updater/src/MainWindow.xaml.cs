@@ -358,7 +358,7 @@ namespace mt1_updater
                     FileNameZip = "application_ted2.zip",
                     FileNameHex = "application_ted2.hex"
                 }),
-                new Tuple<DeviceType, FirmwareDevice.FirmwareInfo>(DeviceType.OTHERS, new FirmwareDevice.FirmwareInfo
+                new Tuple<DeviceType, FirmwareDevice.FirmwareInfo>(DeviceType.UNKNOWN, new FirmwareDevice.FirmwareInfo
                 {
                     URL = String.Empty,
                     FileNameZip = String.Empty,
@@ -511,7 +511,7 @@ namespace mt1_updater
             {
                 if (FirmwareFile != null
                     && args.Device != null
-                    && args.Device.Type != DeviceType.OTHERS)
+                    && args.Device.Type != DeviceType.UNKNOWN)
                 {
                     var file = FirmwareFile.Substring((FirmwareFile.LastIndexOf(@"\")) + 1);
                     var fileName = args.Device.GetFileName();
@@ -570,7 +570,7 @@ namespace mt1_updater
                          var file = fileDialog.FileName;
                          Daldemex.SoltaRia.Utils.Logging.Info($"Selected firmwareFile={file}");
 
-                         if (Device.Type != DeviceType.OTHERS
+                         if (Device.Type != DeviceType.UNKNOWN
                              && !IsValidFileName(file, Device))
                          {
                              ResetFirmwareFile();
@@ -599,7 +599,7 @@ namespace mt1_updater
                         var file = fileDialog.FileName;
                         Daldemex.SoltaRia.Utils.Logging.Info($"Selected firmwareFile={file}");
 
-                        if (Device.Type != DeviceType.OTHERS
+                        if (Device.Type != DeviceType.UNKNOWN
                             && !IsValidArchiveName(file, Device))
                         {
                             ResetFirmwareFile();
@@ -888,13 +888,13 @@ namespace mt1_updater
         private void Connect()
         {
             _updateController.SetCommunicator(new SerialCommunicator(Device.COMPort,
-                                                                     baudrate: 115200,
+                                                                     baudRate: 115200,
                                                                      parity: Parity.None,
                                                                      dataBits: 8,
-                                                                     stopBit: StopBits.One,
-                                                                     rtsEnable: false,
-                                                                     serialTimeoutMs: 1024,
-                                                                     packetTimeout: 5));
+                                                                     stopBits: StopBits.One,
+                                                                     rtsCtsEnable: false,
+                                                                     receiveBufferSize: 1024,
+                                                                     sendDelayMs: 5));
 
             var version = string.Empty;
 

@@ -29,9 +29,9 @@ namespace Daldemex.Soltaria.Common.Calibration
                 document.Info.Title = "Accuracy Certificate";
                 PdfPage page = document.AddPage();
                 XGraphics gfx = XGraphics.FromPdfPage(page);
-                var font = new XFont("Verdana", 14, XFontStyle.Regular);
-                var font2 = new XFont("Verdana", 14, XFontStyle.Bold);
-                var font3 = new XFont("Verdana", 36, XFontStyle.Regular);
+                var font = new XFont("Verdana", 14, XFontStyleEx.Regular);
+                var font2 = new XFont("Verdana", 14, XFontStyleEx.Bold);
+                var font3 = new XFont("Verdana", 36, XFontStyleEx.Regular);
                 int border = 40;
                 int lineheight = 60;
                 int textStartX = border + 20;

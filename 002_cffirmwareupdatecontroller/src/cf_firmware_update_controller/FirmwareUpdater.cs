@@ -1,5 +1,4 @@
 using Daldemex.Support.HexFileReader;
-using Daldemex.SoltaRia.Common.Enums;
 using Daldemex.SoltaRia.Utils;
 using cf_stm_usart_bootloader;
 using cf_stm_usart_bootloader.API;
@@ -481,7 +480,7 @@ namespace cf_firmware_update_controller
             {
                 return false;
             }
-            else if (deviceInformation.SupportedCommands.Contains(StmCommand.EraseMemory))
+            else if (deviceInformation.SupportedCommands.Contains(StmCommand.ERASE_COMMAND))
             {
                 _bootloaderAPI.ClearReceiveBuffer();
                 return _bootloaderAPI.GlobalEraseCommand();
@@ -527,7 +526,7 @@ namespace cf_firmware_update_controller
             {
                 return false;
             }
-            else if (deviceInformation.SupportedCommands.Contains(StmCommand.EraseMemory))
+            else if (deviceInformation.SupportedCommands.Contains(StmCommand.ERASE_COMMAND))
             {
                 _bootloaderAPI.ClearReceiveBuffer();
                 return _bootloaderAPI.EraseMemoryCommand(pagesToErase);
@@ -564,7 +563,7 @@ namespace cf_firmware_update_controller
                 Logging.Debug("No device info");
                 return false;
             }
-            else if (deviceInformation.SupportedCommands.Contains(StmCommand.ExtendedEraseMemory))
+            else if (deviceInformation.SupportedCommands.Contains(StmCommand.EXTENDED_ERASE_COMMAND))
             {
                 Logging.Debug("Extended erase command supported");
                 _bootloaderAPI.ClearReceiveBuffer();

@@ -11,6 +11,7 @@ namespace cf_firmware_update_controller
     using Daldemex.SoltaRia.Utils;
     using Communication;
     using cf_stm_usart_bootloader.API;
+    using Daldemex.Soltaria.Common.Protocol.ASCII;
     /// <summary>
     /// Opti layout: bootloader, bootloader settings and user code as three regions. The header with
     /// the CRC (0x1000), version (0x1004) and length (0x1008) sits in front of the code, which
@@ -122,6 +123,22 @@ namespace cf_firmware_update_controller
             bool bootloaderReady = _bootloaderAPI.SendConfigureUSARTCommand();
             Thread.Sleep(200);
             return bootloaderReady;
+        }
+
+        /// <summary>
+        /// Asks the device for its version and reads the answer with GetFwVersionCommand. Returns
+        /// an empty string when not connected or when no answer comes.
+        /// </summary>
+        protected override string ReadFirmwareVersionFromDevice()
+        {
+            if (!IsConnected)
+                return String.Empty;
+
+            byte[] rsp = _communicator.SendSync(Encoding.ASCII.GetBytes(FETCH_FIRMWARE_VERSION_COMMAND_STRING), 1, 4000, 10);
+            if (rsp == null || rsp.Length == 0)
+                return String.Empty;
+
+            return GetFwVersionCommand.TryParse(Encoding.ASCII.GetString(rsp)) ?? String.Empty;
         }
 
         public override bool UploadFirmwareCode(bool includeBootloader, IProgressReporter progressReporter = null)
