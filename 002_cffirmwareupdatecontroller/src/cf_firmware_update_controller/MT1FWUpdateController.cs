@@ -221,6 +221,9 @@ namespace cf_firmware_update_controller
                     Thread.Sleep(5);
                 }
             }
+            // Each block reports its progress before it is written, so the end is reported here.
+            if (success && progressReporter != null)
+                progressReporter.ReportProgress(100, string.Empty);
             return success;
         }
 
