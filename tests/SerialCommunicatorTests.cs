@@ -1,3 +1,4 @@
+using System;
 using System.IO.Ports;
 using Xunit;
 
@@ -15,6 +16,15 @@ namespace Soltaria.Tests
             Assert.False(communicator.StartConnection());
             Assert.False(communicator.IsConnected());
             Assert.Null(communicator.SendSync(new byte[] { 0x7F }, 1, 10, 1));
+        }
+
+        [Fact]
+        public void CommonCommunicatorThrowsOnAMissingPortAndDoesNotRun()
+        {
+            var communicator = new Daldemex.Soltaria.Common.Communication.SerialCommunicator('\r', NO_SUCH_PORT, 115200, Parity.None, 8, StopBits.One, false);
+
+            Assert.ThrowsAny<Exception>(() => communicator.Start());
+            Assert.False(communicator.IsRunning);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using Daldemex.SoltaRia.Utils;
 using PdfSharp.Drawing;
 using PdfSharp.Drawing.Layout;
+using PdfSharp.Fonts;
 using PdfSharp.Pdf;
 
 namespace Daldemex.Soltaria.Common.Calibration
@@ -25,6 +26,10 @@ namespace Daldemex.Soltaria.Common.Calibration
         {
             try
             {
+                // PDFsharp finds no fonts by itself; a resolver that the caller has set is kept.
+                if (GlobalFontSettings.FontResolver == null)
+                    GlobalFontSettings.FontResolver = new CertificateFontResolver();
+
                 PdfDocument document = new PdfDocument();
                 document.Info.Title = "Accuracy Certificate";
                 PdfPage page = document.AddPage();
