@@ -278,7 +278,16 @@ namespace cf_stm_usart_bootloader
         {
             lock (_syncLock)
             {
-                return 0;
+                // Reply layout: ACK, N = 1 (the number of ID bytes minus one), PID MSB, PID LSB,
+                // then a closing ACK.
+                var result = _transport.SendSync(StmCommand.GET_ID.ToCommand(), NumOfSends, DEFAULT_WAIT_TIME, numOfExpectedAnsBytes: 5);
+
+                if (result == null || result.Length < 5 || !CheckAck(result, 0) || !CheckAck(result, 4))
+                {
+                    return 0;
+                }
+
+                return (ushort)(result[2] << 8 | result[3]);
             }
         }
 
@@ -320,11 +329,40 @@ namespace cf_stm_usart_bootloader
             return null;
         }
 
+        /// <summary>
+        /// Read a block of memory.
+        /// </summary>
+        /// <param name="startAddress">Address of the first byte.</param>
+        /// <param name="numBytes">Number of bytes to read.</param>
+        /// <returns>The bytes read, or null if the device did not acknowledge.</returns>
         public byte[] ReadMemory(uint startAddress, byte numBytes)
         {
             lock (_syncLock)
             {
-                return null;
+                byte[] result = _transport.SendSync(StmCommand.READ_MEMORY_COMMAND.ToCommand(), NumOfSends, DEFAULT_WAIT_TIME, numOfExpectedAnsBytes: ACK_RSP_SIZE);
+
+                if (!CheckAck(result, 0))
+                {
+                    return null;
+                }
+
+                if (!SendAddressAndChecksum(startAddress))
+                {
+                    return null;
+                }
+
+                // The count goes out as N-1 with its complement; the device answers with an ACK
+                // followed by the data.
+                var numOfBytesToRead = (byte)(numBytes - 1);
+                byte[] lenArray = { numOfBytesToRead, Utils.XORChecksum(numOfBytesToRead) };
+                result = _transport.SendSync(lenArray, NumOfSends, DEFAULT_WAIT_TIME, numOfExpectedAnsBytes: numBytes + 1);
+
+                if (!CheckAck(result, 0) || result.Length < numBytes + 1)
+                {
+                    return null;
+                }
+
+                return result.Skip(1).Take(numBytes).ToArray();
             }
         }
 
@@ -426,7 +464,19 @@ namespace cf_stm_usart_bootloader
         {
             lock (_syncLock)
             {
-                return false;
+                byte[] result = _transport.SendSync(StmCommand.ERASE_COMMAND.ToCommand(), NumOfSends, 20, numOfExpectedAnsBytes: ACK_RSP_SIZE);
+
+                if (!CheckAck(result, 0))
+                {
+                    return false;
+                }
+
+                // 0xFF with its checksum 0x00 selects the global erase, which takes as long as an
+                // erase of many pages.
+                byte[] globalErase = { 0xFF, 0x00 };
+                result = _transport.SendSync(globalErase, NumOfSends, 3000, numOfExpectedAnsBytes: ACK_RSP_SIZE);
+
+                return CheckAck(result, 0);
             }
         }
 
