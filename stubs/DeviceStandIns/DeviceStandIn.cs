@@ -253,7 +253,7 @@ namespace Soltaria.Stubs
                             ? ErasePages(Enumerable.Range(0, count).Select(i => pages[2 * i] << 8 | pages[2 * i + 1])) : NACK));
                     });
                     return true;
-                case 0x63: // WRITE PROTECT
+                case 0x63: // WRITE PROTECT: the sectors are taken as flash pages
                     answer.Add(ACK);
                     Expect(1, (n, a) => Expect(n[0] + 1, (pages, r) =>
                     {
