@@ -13,7 +13,7 @@ namespace Soltaria.Tests
     {
         private const uint ADDRESS = 0x08000100;
 
-        private readonly DeviceStandIn _device = new DeviceStandIn(DeviceStandIn.MT1_VERSION_ADDRESS, 0x00010317, startInBootloader: true);
+        private readonly DeviceStandIn _device = new DeviceStandIn(MT1FWUpdateController.FIRMWARE_VERSION_ADDRESS, 0x00010317, startInBootloader: true);
         private readonly StmUsartBootloader _bootloader;
 
         public BootloaderTests()

@@ -20,7 +20,7 @@ namespace Soltaria.Tests
     {
         private const uint OLDER_FIRMWARE = 0x00010317; // V23.31
 
-        private readonly DeviceStandIn _device = new DeviceStandIn(DeviceStandIn.MT1_VERSION_ADDRESS, OLDER_FIRMWARE);
+        private readonly DeviceStandIn _device = new DeviceStandIn(MT1FWUpdateController.FIRMWARE_VERSION_ADDRESS, OLDER_FIRMWARE);
         private readonly MT1FirmwareUpdater _updater;
         private readonly List<string> _states = new List<string>();
         private readonly List<int> _progress = new List<int>();

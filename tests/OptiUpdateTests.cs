@@ -13,7 +13,7 @@ namespace Soltaria.Tests
         [Fact]
         public void OptiUpdateWritesTheUserCodeAndTheDeviceReportsTheNewVersion()
         {
-            var device = new DeviceStandIn(DeviceStandIn.OPTI_VERSION_ADDRESS, 0x00010317, startInBootloader: true);
+            var device = new DeviceStandIn(OptiFWUpdateController.FIRMWARE_VERSION_ADDRESS, 0x00010317, startInBootloader: true);
             var controller = new OptiFWUpdateController(device);
             var updater = new OptiFirmwareUpdater(controller);
             string finishedVersion = null;

@@ -35,7 +35,7 @@ namespace Mt1UpdateExample
                 FileNameHex = "application_mt1.hex"
             });
 
-            var device = new DeviceStandIn(DeviceStandIn.MT1_VERSION_ADDRESS, OLDER_FIRMWARE);
+            var device = new DeviceStandIn(MT1FWUpdateController.FIRMWARE_VERSION_ADDRESS, OLDER_FIRMWARE);
             var updateController = new MT1FWUpdateController();
             var updater = new MT1FirmwareUpdater(updateController);
             var done = new ManualResetEvent(false);

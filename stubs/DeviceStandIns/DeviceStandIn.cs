@@ -18,8 +18,6 @@ namespace Soltaria.Stubs
         public const uint FLASH_BASE_ADDRESS = 0x08000000;
         public const int FLASH_SIZE = 0x100000;
         public const int PAGE_SIZE = 0x800;
-        public const uint MT1_VERSION_ADDRESS = 0x08000204;
-        public const uint OPTI_VERSION_ADDRESS = 0x08001004;
 
         private const byte ACK = 0x79;
         private const byte NACK = 0x1F;
