@@ -84,7 +84,7 @@ namespace Mt1UpdateExample
             var usbHost = new UsbHostStandIn();
             usbHost.Plug(DeviceType.MT1, PORT);
             if (!done.WaitOne(TimeSpan.FromMinutes(2)))
-                Console.Error.WriteLine("No device connected");
+                Console.Error.WriteLine("No update result within two minutes");
 
             usbController.Stop();
             usbHost.Unplug();
