@@ -46,14 +46,15 @@ namespace Soltaria.Stubs
             using (var parameters = Registry.LocalMachine.CreateSubKey(ENUM_USB + @"\" + vidPid + @"\" + instance + @"\Device Parameters"))
                 parameters.SetValue("PortName", portName);
 
+            // The driver's entry comes last: it is what tells a watcher that the device is there.
+            using (var serialcomm = Registry.LocalMachine.CreateSubKey(SERIALCOMM))
+                serialcomm.SetValue(@"\Device\USBSER" + portName, portName);
             using (var usbser = Registry.LocalMachine.CreateSubKey(USBSER_ENUM))
             {
                 int index = usbser.GetValueNames().Count(name => int.TryParse(name, out _));
                 usbser.SetValue(index.ToString(), @"USB\" + vidPid + @"\" + instance);
                 usbser.SetValue("Count", index + 1, RegistryValueKind.DWord);
             }
-            using (var serialcomm = Registry.LocalMachine.CreateSubKey(SERIALCOMM))
-                serialcomm.SetValue(@"\Device\USBSER" + portName, portName);
         }
 
         /// <summary>
