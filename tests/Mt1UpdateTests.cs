@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using cf_firmware_update_controller;
 using cf_stm_usart_bootloader.Util.Crc;
-using Daldemex.Support.HexFileReader;
 using mt1_library;
 using Soltaria.Stubs;
 using Xunit;
@@ -52,7 +51,7 @@ namespace Soltaria.Tests
             Assert.Equal("V24.52", _finishedVersion);
             Assert.Equal(100, _progress.Last());
 
-            byte[] image = ReadImage(file, 0x400);
+            byte[] image = TestData.Image(file, 0x400);
             byte[] flash = _device.ReadFlash(MT1FWUpdateController.FIRMWARE_IMAGE_BASE_ADDRESS, 0x400);
             Assert.Equal(image.Take(0x200), flash.Take(0x200));
             Assert.Equal(image.Skip(0x20C), flash.Skip(0x20C));
@@ -103,17 +102,6 @@ namespace Soltaria.Tests
             Assert.Throws<FileLoadException>(() => _updater.GetFirmwareVersion(TestData.File("bad_placeholder_mt1.hex")));
             Assert.Throws<FirmwareUpdater.InvalidFirmwareFile>(() => _updater.GetFirmwareVersion(TestData.File("missing.hex")));
             Assert.Throws<FirmwareUpdater.InvalidFirmwareFile>(() => _updater.StartUpdateAsync(TestData.File("missing.hex"), 1));
-        }
-
-        private static byte[] ReadImage(string file, uint size)
-        {
-            using (var reader = new BinaryReader(File.OpenRead(file)))
-            {
-                var hex = new IntelHexFile(reader, MT1FWUpdateController.FIRMWARE_IMAGE_BASE_ADDRESS, MT1FWUpdateController.FIRMWARE_IMAGE_LENGTH);
-                var image = new byte[size];
-                hex.ReadMemory(0, image, 0, size);
-                return image;
-            }
         }
 
         /// <summary>

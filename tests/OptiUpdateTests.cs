@@ -1,8 +1,6 @@
 using System;
-using System.IO;
 using System.Linq;
 using cf_firmware_update_controller;
-using Daldemex.Support.HexFileReader;
 using Soltaria.Stubs;
 using Xunit;
 
@@ -23,9 +21,7 @@ namespace Soltaria.Tests
             updater.StartUpdateSync(file, 1);
 
             Assert.Equal("V24.0502", finishedVersion);
-            byte[] image = new byte[0x1900];
-            using (var reader = new BinaryReader(File.OpenRead(file)))
-                new IntelHexFile(reader, OptiFWUpdateController.FIRMWARE_IMAGE_BASE_ADDRESS, OptiFWUpdateController.FIRMWARE_IMAGE_LENGTH).ReadMemory(0, image, 0, 0x1900);
+            byte[] image = TestData.Image(file, 0x1900);
             byte[] flash = device.ReadFlash(OptiFWUpdateController.FIRMWARE_IMAGE_BASE_ADDRESS, 0x1900);
             Assert.Equal(image.Skip(0x1004).Take(4), flash.Skip(0x1004).Take(4));
             Assert.Equal(0x900u, BitConverter.ToUInt32(flash, 0x1008));
