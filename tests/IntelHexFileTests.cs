@@ -13,7 +13,9 @@ namespace Soltaria.Tests
 
         private static IntelHexFile Read(string file)
         {
-            return new IntelHexFile(new BinaryReader(File.OpenRead(file)), BASE, SIZE);
+            // Closed at once: the controllers open the same files for writing too.
+            using (var reader = new BinaryReader(File.OpenRead(file)))
+                return new IntelHexFile(reader, BASE, SIZE);
         }
 
         [Fact]

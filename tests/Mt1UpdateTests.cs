@@ -50,13 +50,15 @@ namespace Soltaria.Tests
             Assert.False(_cancelled);
             Assert.Equal("V24.52", _finishedVersion);
             Assert.Equal(100, _progress.Last());
+            Assert.All(_progress, p => Assert.InRange(p, 0, 100));
 
-            byte[] image = TestData.Image(file, 0x400);
-            byte[] flash = _device.ReadFlash(MT1FWUpdateController.FIRMWARE_IMAGE_BASE_ADDRESS, 0x400);
+            // The image is 0x384 bytes long, so its last block is a partial one.
+            byte[] image = TestData.Image(file, 0x384);
+            byte[] flash = _device.ReadFlash(MT1FWUpdateController.FIRMWARE_IMAGE_BASE_ADDRESS, 0x384);
             Assert.Equal(image.Take(0x200), flash.Take(0x200));
             Assert.Equal(image.Skip(0x20C), flash.Skip(0x20C));
             Assert.Equal(image.Skip(0x204).Take(4), flash.Skip(0x204).Take(4));
-            Assert.Equal(0x400u, BitConverter.ToUInt32(flash, 0x208));
+            Assert.Equal(0x384u, BitConverter.ToUInt32(flash, 0x208));
             Assert.Equal(Crc(flash, 0x200), BitConverter.ToUInt32(flash, 0x200));
 
             Assert.Equal("V24.52", _updater.GetDeviceFirmwareVersion());

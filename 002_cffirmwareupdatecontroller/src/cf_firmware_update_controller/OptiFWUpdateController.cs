@@ -160,7 +160,7 @@ namespace cf_firmware_update_controller
             {
                 uint length = region.Size;
                 uint offset;
-                for (offset = 0; offset < length && success; offset += 256)
+                for (offset = 0; offset + 256 <= length && success; offset += 256)
                 {
                     byte[] byteArray = new byte[256];
                     uint startAddress = (uint)((long)region.StartAddress + offset);
