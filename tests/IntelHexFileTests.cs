@@ -8,20 +8,10 @@ namespace Soltaria.Tests
 {
     public class IntelHexFileTests
     {
-        private const uint BASE = 0x08000000;
-        private const uint SIZE = 0x100000;
-
-        private static IntelHexFile Read(string file)
-        {
-            // Closed at once: the controllers open the same files for writing too.
-            using (var reader = new BinaryReader(File.OpenRead(file)))
-                return new IntelHexFile(reader, BASE, SIZE);
-        }
-
         [Fact]
         public void ReadsRegionsAndStartAddressAndSavesThemAgain()
         {
-            var hex = Read(TestData.File("application_opti.hex"));
+            var hex = TestData.Hex(TestData.File("application_opti.hex"));
 
             var regions = hex.GetMemoryRegions().Select(r => (r.StartAddress, r.Size)).ToArray();
             Assert.Equal(new[] { (0x08000000u, 32u), (0x08000800u, 16u), (0x08001000u, 0x900u) }, regions);
@@ -30,7 +20,7 @@ namespace Soltaria.Tests
             string saved = Path.GetTempFileName();
             using (var writer = new StreamWriter(saved))
                 hex.SaveToFile(writer);
-            var again = Read(saved);
+            var again = TestData.Hex(saved);
             File.Delete(saved);
 
             Assert.Equal(regions, again.GetMemoryRegions().Select(r => (r.StartAddress, r.Size)).ToArray());
@@ -47,7 +37,7 @@ namespace Soltaria.Tests
             string file = Path.GetTempFileName();
             File.WriteAllText(file, ":020000040800F2\n:0400000001020304F0\n:00000001FF\n");
 
-            Assert.Throws<InvalidHexFileException>(() => Read(file));
+            Assert.Throws<InvalidHexFileException>(() => TestData.Hex(file));
             File.Delete(file);
         }
 

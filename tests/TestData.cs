@@ -12,16 +12,23 @@ namespace Soltaria.Tests
         }
 
         /// <summary>
-        /// The first bytes of a hex file's image, from 0x08000000 on, as the controllers read it.
+        /// A hex file's image from 0x08000000 on, as the controllers read it. The file is closed at
+        /// once, since the controllers open the same files for writing too.
+        /// </summary>
+        public static IntelHexFile Hex(string file)
+        {
+            using (var reader = new BinaryReader(System.IO.File.OpenRead(file)))
+                return new IntelHexFile(reader, 0x08000000, 0x100000);
+        }
+
+        /// <summary>
+        /// The first bytes of a hex file's image.
         /// </summary>
         public static byte[] Image(string file, uint size)
         {
-            using (var reader = new BinaryReader(System.IO.File.OpenRead(file)))
-            {
-                var image = new byte[size];
-                new IntelHexFile(reader, 0x08000000, 0x100000).ReadMemory(0, image, 0, size);
-                return image;
-            }
+            var image = new byte[size];
+            Hex(file).ReadMemory(0, image, 0, size);
+            return image;
         }
     }
 }
