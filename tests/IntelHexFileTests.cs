@@ -42,6 +42,22 @@ namespace Soltaria.Tests
         }
 
         [Fact]
+        public void ImageFromAnOffsetInsideASegmentKeepsItsDataAndRefusesDataBeyondItsEnd()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, ":020000040800F2\n:0410000001020304E2\n:00000001FF\n");
+
+            byte[] image = new byte[4];
+            using (var reader = new BinaryReader(File.OpenRead(file)))
+                new IntelHexFile(reader, 0x08001000, 0x100).ReadMemory(0, image, 0, 4);
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, image);
+
+            using (var reader = new BinaryReader(File.OpenRead(file)))
+                Assert.Throws<InvalidHexFileException>(() => new IntelHexFile(reader, 0x08001000, 2));
+            File.Delete(file);
+        }
+
+        [Fact]
         public void Stm32CrcOfOneWord()
         {
             Assert.Equal(0xDF8A8A2Bu, new Stm32Crc32Calculator().Calculate(0x12345678u));

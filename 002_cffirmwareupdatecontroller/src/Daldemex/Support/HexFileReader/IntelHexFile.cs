@@ -129,7 +129,7 @@ namespace Daldemex.Support.HexFileReader
 
         private bool ParseLine(int linenumber, string line)
         {
-            if (line[0] == ':')
+            if (line.Length > 0 && line[0] == ':')
             {
                 byte[] byteArr = LineToByteArr(line);
                 byte checksum = GetChecksum(line);
@@ -168,7 +168,7 @@ namespace Daldemex.Support.HexFileReader
                                 var currentAddress = _currentBaseAddress + addr + i;
                                 // Data below the base offset is still tracked in regions but never
                                 // stored, since the image buffer starts at BaseAddressOffset.
-                                if (_currentBaseAddress >= this.BaseAddressOffset)
+                                if (currentAddress >= this.BaseAddressOffset)
                                 {
                                     try
                                     {
@@ -180,6 +180,9 @@ namespace Daldemex.Support.HexFileReader
                                     catch
                                     {
                                         Trace.Write("asf");
+                                        // A byte beyond the image buffer cannot be kept, so the file
+                                        // does not fit this image.
+                                        throw new InvalidHexFileException();
                                     }
 
                                 }
