@@ -99,6 +99,14 @@ namespace Soltaria.Tests
         }
 
         [Fact]
+        public void FirmwareFileThatAnotherProgramReadsIsStillRead()
+        {
+            string file = TestData.File("application_mt1.hex");
+            using (File.OpenRead(file))
+                Assert.Equal("V24.52", _updater.GetFirmwareVersion(file));
+        }
+
+        [Fact]
         public void InvalidFirmwareFilesAreRefused()
         {
             Assert.Throws<FileLoadException>(() => _updater.GetFirmwareVersion(TestData.File("bad_placeholder_mt1.hex")));

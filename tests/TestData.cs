@@ -13,7 +13,7 @@ namespace Soltaria.Tests
 
         /// <summary>
         /// A hex file's image from 0x08000000 on, as the controllers read it. The file is closed at
-        /// once, since the controllers open the same files for writing too.
+        /// once.
         /// </summary>
         public static IntelHexFile Hex(string file)
         {

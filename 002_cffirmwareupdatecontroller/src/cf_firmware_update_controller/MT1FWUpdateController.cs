@@ -103,13 +103,13 @@ namespace cf_firmware_update_controller
             {
                 // The MD5 pass reads the stream to its end, so the hex parser below opens a second
                 // stream.
-                using (FileStream fs = new FileStream(filename, FileMode.Open))
+                using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
                 using (MD5 md5Hash = MD5.Create())
                 {
                     var hash = md5Hash.ComputeHash(fs);
                     this.FileHash = BitConverter.ToString(hash).Replace("-", "");
                 }
-                using (FileStream fs = new FileStream(filename, FileMode.Open))
+                using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
                 {
                     BinaryReader bf = new BinaryReader(fs);
                     _ihf = new IntelHexFile(bf, FIRMWARE_IMAGE_BASE_ADDRESS, (uint)FIRMWARE_IMAGE_LENGTH);
@@ -134,9 +134,8 @@ namespace cf_firmware_update_controller
                     int year = GetFileFirmwareVersionYear(firmwareVersion);
                     int month = GetFileFirmwareVersionMonth(firmwareVersion);
 
-                    // Rejected only when both hold. Year 19 with month 10 passes, and so does year
-                    // 18 with month 9.
-                    if (year <= 19 && month < 9)
+                    // Versions before 19.9 are rejected, e.g. 18.10; 19.9 and 20.1 pass.
+                    if (year < 19 || (year == 19 && month < 9))
                         throw new ArgumentException("Invalid version.");
 
                     this.HasValidFirmwareData = true;
@@ -175,7 +174,7 @@ namespace cf_firmware_update_controller
             }
             else
             {
-                Logging.Debug("Switch to bootloader faild. Response:" + BitConverter.ToString(rsp));
+                Logging.Debug("Switch to bootloader faild. Response:" + (rsp == null ? "none" : BitConverter.ToString(rsp)));
             }
             return false;
         }

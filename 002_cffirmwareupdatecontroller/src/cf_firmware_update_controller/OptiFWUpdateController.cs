@@ -57,13 +57,13 @@ namespace cf_firmware_update_controller
         {
             try
             {
-                using (FileStream fs = new FileStream(filename, FileMode.Open))
+                using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
                 using (MD5 md5Hash = MD5.Create())
                 {
                     var hash = md5Hash.ComputeHash(fs);
                     this.FileHash = BitConverter.ToString(hash).Replace("-", "");
                 }
-                using (FileStream fs = new FileStream(filename, FileMode.Open))
+                using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
                 {
                     BinaryReader bf = new BinaryReader(fs);
                     _ihf = new IntelHexFile(bf, FIRMWARE_IMAGE_BASE_ADDRESS, FIRMWARE_IMAGE_LENGTH);
@@ -90,8 +90,8 @@ namespace cf_firmware_update_controller
                     int year = GetFileFirmwareVersionYear(firmwareVersion);
                     int month = GetFileFirmwareVersionMonth(firmwareVersion);
 
-                    // Rejected only when both hold. Year 16 with month 12 passes.
-                    if (year <= 16 && month < 12)
+                    // Versions before 16.12 are rejected, e.g. 15.12; 16.12 and 17.1 pass.
+                    if (year < 16 || (year == 16 && month < 12))
                         throw new ArgumentException("Invalid version.");
 
                     this.HasValidFirmwareData = true;
