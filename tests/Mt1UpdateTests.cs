@@ -81,7 +81,8 @@ namespace Soltaria.Tests
             Assert.True(_ended.Wait(TimeSpan.FromSeconds(60)));
             Assert.True(_cancelled);
             Assert.Null(_finishedVersion);
-            Assert.Contains(_updater.ERROR_GETTING_BOOTLOADER_VERSION, _states);
+            Assert.Contains(_updater.BOOTLOADER_NO_RESPONSE, _states);
+            Assert.DoesNotContain(_updater.ERROR_GETTING_BOOTLOADER_VERSION, _states);
         }
 
         [Fact]

@@ -96,14 +96,12 @@ namespace mt1_library
                                 Thread.Sleep(1000);
                                 _updateController?.Disconnect();
                                 Daldemex.SoltaRia.Utils.Logging.Error("Bootloader did not respond with version");
-                                // This exception is caught just below and rethrown with the
-                                // generic version-failure message.
                                 throw new FirmwareUpdateException("Bootloader did not respond");
                             }
 
                             Daldemex.SoltaRia.Utils.Logging.Info("Bootloader responded with version " + arg.ToString());
                         }
-                        catch (Exception)
+                        catch (Exception ex) when (!(ex is FirmwareUpdateException))
                         {
                             OnFirmwareUpdateStateChangedEvent(ERROR_GETTING_BOOTLOADER_VERSION);
                             _updateController?.Disconnect();
@@ -134,13 +132,11 @@ namespace mt1_library
                                 OnFirmwareUpdateStateChangedEvent(ERASING_MEMORY_FAILED);
                                 _updateController?.Disconnect();
                                 Daldemex.SoltaRia.Utils.Logging.Error("Erasing memory failed");
-                                // The inner catch also catches this exception, so an erase failure
-                                // is reported as ERASE_MEMORY_NOT_POSSIBLE.
                                 throw new FirmwareUpdateException("Erasing memory failed");
                             }                            
                             Daldemex.SoltaRia.Utils.Logging.Info("Memory erased");
                         }
-                        catch (Exception ex)
+                        catch (Exception ex) when (!(ex is FirmwareUpdateException))
                         {
                             OnFirmwareUpdateStateChangedEvent(ERASE_MEMORY_NOT_POSSIBLE);
                             _updateController?.Disconnect();
@@ -206,6 +202,7 @@ namespace mt1_library
                 catch (Exception ex)
                 {
                     Daldemex.SoltaRia.Utils.Logging.Error("error on update " + ex);
+                    _updateController?.Disconnect();
                     numOfRetries--;
                 }
             }

@@ -79,7 +79,7 @@ namespace cf_firmware_update_controller
                                 throw new FirmwareUpdateException("Bootloader did not respond");
                             }
                         }
-                        catch (Exception)
+                        catch (Exception ex) when (!(ex is FirmwareUpdateException))
                         {
                             OnFirmwareUpdateStateChangedEvent(ERROR_GETTING_BOOTLOADER_VERSION);
                             _updateController?.Disconnect();
@@ -111,7 +111,7 @@ namespace cf_firmware_update_controller
                                 throw new FirmwareUpdateException("Erasing memory failed");
                             }
                         }
-                        catch (Exception)
+                        catch (Exception ex) when (!(ex is FirmwareUpdateException))
                         {
                             OnFirmwareUpdateStateChangedEvent(ERASE_MEMORY_NOT_POSSIBLE);
                             _updateController?.Disconnect();
@@ -151,6 +151,10 @@ namespace cf_firmware_update_controller
                 catch (Exception ex)
                 {
                     Logging.Error("error on update " + ex);
+                    _updateController?.Disconnect();
+                    // As for the MT1, retries that run out count as cancelled.
+                    if (i == 1)
+                        OnFirmwareUpdateCancelledEvent();
                     continue;
                 }
                break;
