@@ -238,6 +238,9 @@ namespace cf_firmware_update_controller.Communication
                         _serialPort.DiscardInBuffer();
                         _lastSendCmd = data;
                         _sync = true;
+                        // Drops a wake-up left by chunks of an earlier reply, so the wait below is
+                        // for this send.
+                        _syncCommandsSem.WaitOne(0);
                         _serialPort.Write(data, 0, data.Length);
                         Daldemex.SoltaRia.Utils.Logging.Debug("Send bytes sync via serial: " + BitConverter.ToString(data));
                         if(!_syncCommandsSem.WaitOne(50)) // wait a little bit until receive event is over
