@@ -44,6 +44,19 @@ namespace Soltaria.Tests
         }
 
         [Fact]
+        public void PageEraseErasesTheListedPagesOnly()
+        {
+            uint page1 = DeviceStandIn.FLASH_BASE_ADDRESS + DeviceStandIn.PAGE_SIZE, page3 = page1 + 2 * DeviceStandIn.PAGE_SIZE;
+            Assert.True(_bootloader.WriteMemoryCommand(page1, new byte[] { 1 }));
+            Assert.True(_bootloader.WriteMemoryCommand(page3, new byte[] { 3 }));
+
+            Assert.True(_bootloader.EraseMemoryCommand(new byte[] { 1, 2 }));
+
+            Assert.Equal(new byte[] { 0xFF }, _device.ReadFlash(page1, 1));
+            Assert.Equal(new byte[] { 3 }, _device.ReadFlash(page3, 1));
+        }
+
+        [Fact]
         public void NackOrSilenceGivesFalseOrNull()
         {
             Assert.Null(_bootloader.ReadMemory(0x20000000, 4));
@@ -55,6 +68,11 @@ namespace Soltaria.Tests
             Assert.Equal(0, _bootloader.GetProductID());
             Assert.Null(_bootloader.ReadMemory(ADDRESS, 4));
             Assert.False(_bootloader.GlobalEraseCommand());
+            Assert.False(_bootloader.WriteMemoryCommand(ADDRESS, new byte[] { 1 }));
+
+            _device.StopCommunication();
+
+            Assert.Null(_bootloader.GetVersion());
             Assert.False(_bootloader.WriteMemoryCommand(ADDRESS, new byte[] { 1 }));
         }
 

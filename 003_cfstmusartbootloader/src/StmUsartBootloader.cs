@@ -189,9 +189,7 @@ namespace cf_stm_usart_bootloader
                 Daldemex.SoltaRia.Utils.Logging.Debug("Get version");
                 // Five bytes are expected: ACK, version byte, two option bytes and a closing ACK.
                 var response = _transport.SendSync(StmCommand.GET_VERSION_AND_READ_PROTECTION_STATUS.ToCommand(), NumOfSends, DEFAULT_WAIT_TIME, 5);
-                // BitConverter.ToString throws on a null response; that exception escapes before
-                // the try block below is reached.
-                Daldemex.SoltaRia.Utils.Logging.Debug("Get version - response " + BitConverter.ToString(response));
+                Daldemex.SoltaRia.Utils.Logging.Debug("Get version - response " + BitConverter.ToString(response ?? new byte[0]));
 
                 try
                 {
@@ -409,7 +407,7 @@ namespace cf_stm_usart_bootloader
 
                 byte[] command = _transport.SendSync(StmCommand.WRITE_MEMORY_COMMAND.ToCommand(), NumOfSends, 20, numOfExpectedAnsBytes: ACK_RSP_SIZE);
 
-                Daldemex.SoltaRia.Utils.Logging.Debug("Resonse " + BitConverter.ToString(command));
+                Daldemex.SoltaRia.Utils.Logging.Debug("Resonse " + BitConverter.ToString(command ?? new byte[0]));
 
                 if (!CheckAck(command, 0))
                 {
@@ -445,7 +443,7 @@ namespace cf_stm_usart_bootloader
                 // before the ACK arrives.
                 byte[] result = _transport.SendSync(data2, 1, 100, numOfExpectedAnsBytes: ACK_RSP_SIZE);
 
-                Daldemex.SoltaRia.Utils.Logging.Debug("Response of sending data " + BitConverter.ToString(result));
+                Daldemex.SoltaRia.Utils.Logging.Debug("Response of sending data " + BitConverter.ToString(result ?? new byte[0]));
 
                 if (result != null)
                 {
@@ -487,8 +485,8 @@ namespace cf_stm_usart_bootloader
         /// <returns>True if successful, otherwise false.</returns>
         public bool EraseMemoryCommand(byte[] pagesToErase)
         {
-            // The count byte holds the page count directly, and the checks keep it between 1 and
-            // 254.
+            // The count byte holds the page count minus one (AN3155), and the checks keep the count
+            // between 1 and 254.
             if (pagesToErase.Length == 0 || pagesToErase.Length >= 255)
             {
                 throw new ArgumentException("Array pagesToErase must not be empty or larger than 255 entries.");
@@ -496,9 +494,9 @@ namespace cf_stm_usart_bootloader
 
             lock (_syncLock)
             {
-                // Layout: count, page numbers, then an XOR of the count and all page numbers.
+                // Layout: count - 1, page numbers, then an XOR of the count byte and all page numbers.
                 var command = new byte[pagesToErase.Length + 2];
-                command[0] = (byte) pagesToErase.Length;
+                command[0] = (byte) (pagesToErase.Length - 1);
 
                 // first to check checksum
                 for (int i = 0; i < pagesToErase.Length; i++)
@@ -601,9 +599,9 @@ namespace cf_stm_usart_bootloader
                 }
 
                 var writeProtect = new byte[sectorsToProtect.Length + 2];
-                // With up to 255 entries the count still fits in one byte; 255 itself is accepted
-                // here, unlike in the erase command.
-                writeProtect[0] = (byte)sectorsToProtect.Length;
+                // The count goes out as N-1 (AN3155); 255 entries are accepted here, unlike in the
+                // erase command.
+                writeProtect[0] = (byte)(sectorsToProtect.Length - 1);
 
                 // first to check checksum
                 for (int i = 0; i < sectorsToProtect.Length; i++)

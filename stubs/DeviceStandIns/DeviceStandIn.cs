@@ -2,9 +2,7 @@
 // serial port. Mono's SerialPort raises no DataReceived on Linux, so the stand-in takes the place
 // where the program puts a SerialCommunicator: it is the ICommunicator itself.
 // Application mode answers the ASCII commands the updater sends (LOG0/LOG1, NSF?, BWF); bootloader
-// mode speaks the STM32 USART bootloader protocol (ST AN3155) as StmUsartBootloader sends it. Where
-// that differs from AN3155 (the count byte of ERASE and WRITE PROTECT holds the count itself, not
-// count - 1) it reads the frames as StmUsartBootloader writes them.
+// mode speaks the STM32 USART bootloader protocol (ST AN3155) as StmUsartBootloader sends it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -231,15 +229,16 @@ namespace Soltaria.Stubs
                         r.Add(ok ? ACK : NACK);
                     })));
                     return true;
-                case 0x43: // ERASE: 0xFF 0x00 for all pages, else the count, the pages and a checksum
+                case 0x43: // ERASE: 0xFF 0x00 for all pages, else count - 1, the pages and a checksum
                     answer.Add(ACK);
                     Expect(1, (n, a) =>
                     {
+                        int count = n[0] + 1;
                         if (n[0] == 0xFF)
                             Expect(1, (c, r) => r.Add(c[0] == 0x00 ? EraseAll() : NACK));
                         else
-                            Expect(n[0] + 1, (pages, r) => r.Add(Checksum(n.Concat(pages.Take(n[0]))) == pages[n[0]]
-                                ? ErasePages(pages.Take(n[0]).Select(p => (int)p)) : NACK));
+                            Expect(count + 1, (pages, r) => r.Add(Checksum(n.Concat(pages.Take(count))) == pages[count]
+                                ? ErasePages(pages.Take(count).Select(p => (int)p)) : NACK));
                     });
                     return true;
                 case 0x44: // EXTENDED ERASE: count - 1 and the pages in two bytes each, then a checksum
@@ -251,13 +250,14 @@ namespace Soltaria.Stubs
                             ? ErasePages(Enumerable.Range(0, count).Select(i => pages[2 * i] << 8 | pages[2 * i + 1])) : NACK));
                     });
                     return true;
-                case 0x63: // WRITE PROTECT: the sectors are taken as flash pages
+                case 0x63: // WRITE PROTECT: count - 1, the sectors (taken as flash pages) and a checksum
                     answer.Add(ACK);
-                    Expect(1, (n, a) => Expect(n[0] + 1, (pages, r) =>
+                    Expect(1, (n, a) => Expect(n[0] + 2, (pages, r) =>
                     {
-                        bool ok = Checksum(n.Concat(pages.Take(n[0]))) == pages[n[0]];
+                        int count = n[0] + 1;
+                        bool ok = Checksum(n.Concat(pages.Take(count))) == pages[count];
                         if (ok)
-                            _writeProtectedPages.UnionWith(pages.Take(n[0]).Select(p => (int)p));
+                            _writeProtectedPages.UnionWith(pages.Take(count).Select(p => (int)p));
                         r.Add(ok ? ACK : NACK);
                     }));
                     return true;
