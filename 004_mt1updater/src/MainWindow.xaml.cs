@@ -406,7 +406,8 @@ namespace mt1_updater
             {
                 Daldemex.SoltaRia.Utils.Logging.Warn("It's alreay an soltaria updater process running --> with this");
                 MessageBox.Show(mt1_updater.Properties.Resources.msg_box_error_instance_already_running);
-                Close();
+                // Closed once the window is shown: a window closed in its constructor cannot be shown.
+                Dispatcher.BeginInvoke((Action)(() => Close()));
             }
         }
 
@@ -792,7 +793,7 @@ namespace mt1_updater
             {
                 MessageBox.Show(mt1_updater.Properties.Resources.msg_box_error_invalid_firmware);
                 Daldemex.SoltaRia.Utils.Logging.Warn("Invalid firmware file");
-                Close();
+                Dispatcher.BeginInvoke((Action)(() => Close()));
             }
             catch (Exception exc)
             {
@@ -960,7 +961,7 @@ namespace mt1_updater
 
             var isControllerStopped = false;
 
-            if (!_controller.IsStopped())
+            if (_controller != null && !_controller.IsStopped())
             {
                 _controller.USBConnectedEvent -= _controller_USBDeviceConnectedEvent;
                 _controller.USBDisconnectedEvent -= _controller_USBDeviceDisconnectedEvent;
@@ -995,7 +996,7 @@ namespace mt1_updater
                         RemoveHexFiles(_workingDir);
                     }
 
-                    var zip = ZipFile.OpenRead(file);
+                    using var zip = ZipFile.OpenRead(file);
                     var selectedFile = zip.Entries.Where(x => x.Name.EndsWith(".hex")).FirstOrDefault();
 
                     if (selectedFile == null)
@@ -1075,6 +1076,7 @@ namespace mt1_updater
             }
             catch (Exception)
             {
+                _downloadState = DownloadState.DOWNLOAD_ERROR;
                 CloseDownloadProgress();
                 MessageBox.Show(mt1_updater.Properties.Resources.download_start_with_wrong_url);
             }
