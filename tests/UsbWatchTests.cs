@@ -32,18 +32,23 @@ namespace Soltaria.Tests
         }
 
         [Fact]
-        public void PluggingAndUnpluggingAnMt1RaisesConnectedAndDisconnected()
+        public void PluggingAndUnpluggingAnMt1RaisesConnectedAndDisconnectedToEverySubscriber()
         {
+            var secondConnected = new AutoResetEvent(false);
+            var secondDisconnected = new AutoResetEvent(false);
+            _controller.USBConnectedEvent += (s, e) => secondConnected.Set();
+            _controller.USBDisconnectedEvent += (s, e) => secondDisconnected.Set();
+
             _usbHost.Plug(DeviceType.MT1, "COM7");
 
-            Assert.True(_connected.WaitOne(TimeSpan.FromSeconds(5)));
+            Assert.True(WaitHandle.WaitAll(new WaitHandle[] { _connected, secondConnected }, TimeSpan.FromSeconds(5)));
             Assert.Equal(DeviceType.MT1, _device.Type);
             Assert.Equal("COM7", _device.COMPort);
             Assert.True(_device.IsConnected());
 
             _usbHost.Unplug();
 
-            Assert.True(_disconnected.WaitOne(TimeSpan.FromSeconds(5)));
+            Assert.True(WaitHandle.WaitAll(new WaitHandle[] { _disconnected, secondDisconnected }, TimeSpan.FromSeconds(5)));
             Assert.False(_device.IsConnected());
         }
 

@@ -40,9 +40,10 @@ namespace mt1_library
                         {
                             Logging.Info("Device disconnected");
                             // BeginInvoke runs the handlers on thread-pool threads, so they must
-                            // not assume the UI thread. A multicast delegate with more than one
-                            // subscriber throws here.
-                            USBDisconnectedEvent?.BeginInvoke(this, new USBDisconnectedArgs(), null, null);
+                            // not assume the UI thread. It takes one target at a time, so each
+                            // subscriber is started on its own.
+                            foreach (USBDisconnectedHandler handler in USBDisconnectedEvent?.GetInvocationList() ?? new Delegate[0])
+                                handler.BeginInvoke(this, new USBDisconnectedArgs(), null, null);
                         }
                         else
                         {
@@ -57,7 +58,8 @@ namespace mt1_library
                         {
                             try
                             {
-                                USBConnectedEvent?.BeginInvoke(this, new USBConnectedArgs(_device), null, null);
+                                foreach (USBConnectedHandler handler in USBConnectedEvent?.GetInvocationList() ?? new Delegate[0])
+                                    handler.BeginInvoke(this, new USBConnectedArgs(_device), null, null);
                             }
                             catch (Exception ex)
                             {
