@@ -39,6 +39,7 @@ namespace Soltaria.Tests
             Assert.Equal("CLR", ClearMemoryCommand.TryParse("CLR\r"));
             Assert.Null(SetSettingsToDefaultCommand.TryParse("?\r"));
             Assert.Equal("24-05-17,+0.00012,VCO = 32768", CalibrationInfoCommand.TryParse("ABGL24-05-17,+0.00012,VCO = 32768\r").RawData);
+            Assert.Equal("24-05-17", CalibrationInfoCommand.TryParse("\r\nABGL24-05-17,+0.00012,VCO = 32768\r").Date);
         }
 
         [Fact]

@@ -13,7 +13,7 @@ namespace Daldemex.Soltaria.Common.View
         /// <summary>
         /// May only contain numbers
         /// </summary>
-        private const string SERIAL_NUMBER_REGEX = "(\\d){9}$";
+        private const string SERIAL_NUMBER_REGEX = "([0-9]){9}$";
 
         /// <summary>
         /// Validation method

@@ -22,9 +22,9 @@ namespace Daldemex.Soltaria.Common.Protocol.ASCII
             if (dataToParse.Length > (Mnemonic.Length + payloadLen + 1))
             {
                 int idx = dataToParse.IndexOf(Mnemonic);
-                // Starts at the mnemonic, so noise before it is dropped, and keeps exactly
+                // Starts at the mnemonic, so noise before it is dropped, and keeps at most
                 // mnemonic plus payload.
-                dataToParse = dataToParse.Substring(idx, Mnemonic.Length + payloadLen);
+                dataToParse = dataToParse.Substring(idx, Math.Min(Mnemonic.Length + payloadLen, dataToParse.Length - idx));
             }
             return dataToParse;
         }

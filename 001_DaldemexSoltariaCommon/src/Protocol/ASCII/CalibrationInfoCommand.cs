@@ -27,8 +27,8 @@ namespace Daldemex.Soltaria.Common.Protocol.ASCII
         /// <returns>the reponse obj</returns>
         public static CalibrationInfo TryParse(string rspStr)
         {
-            // The mnemonic may appear anywhere in the response, but the data is taken after its
-            // first four characters, so leading noise stays in RawData.
+            // The mnemonic may appear anywhere in the response; the data is taken after it, so
+            // leading noise is dropped.
             var match = Regex.Match(rspStr, Mnemonic);
             if (!match.Success)
             {
@@ -36,7 +36,7 @@ namespace Daldemex.Soltaria.Common.Protocol.ASCII
                 return null;
             }
             // RawData keeps the comma-separated fields that CalibrationInfo splits apart.
-            var response = new CalibrationInfo { RawData = rspStr.Substring(Mnemonic.Length).Trim() };
+            var response = new CalibrationInfo { RawData = rspStr.Substring(match.Index + Mnemonic.Length).Trim() };
             return response;
         }
 

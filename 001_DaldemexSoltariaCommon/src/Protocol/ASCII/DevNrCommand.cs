@@ -36,7 +36,7 @@ namespace Daldemex.Soltaria.Common.Protocol.ASCII
             rspStr = TrimCommand(rspStr, Mnemonic, DEV_NR_LENGTH);
             // The text is not checked for length or digits, so it can hold fewer than nine
             // characters.
-            return rspStr.Substring(Mnemonic.Length).Trim();
+            return rspStr.Substring(rspStr.IndexOf(Mnemonic) + Mnemonic.Length).Trim();
         }
 
         #endregion Methods

@@ -33,7 +33,7 @@ namespace Daldemex.Soltaria.Common.Protocol.ASCII
             }
             // Cuts away any trailing characters beyond the mnemonic and the 19 digits.
             rspStr = TrimCommand(rspStr, Mnemonic, ICCID_LEN);
-            rspStr = rspStr.Substring(Mnemonic.Length).Trim();
+            rspStr = rspStr.Substring(rspStr.IndexOf(Mnemonic) + Mnemonic.Length).Trim();
             if (rspStr.Length != ICCID_LEN)
             {
                 // An empty string means the device answered but with the wrong length; null means

@@ -38,7 +38,7 @@ namespace Daldemex.Soltaria.Common.Protocol.ASCII
                 return null;
             }
             // Returns only the mnemonic prefix as an acknowledgement, not the stored date.
-            return rspStr.Substring(0, Mnemonic.Length).Trim();
+            return rspStr.Substring(match.Index, Mnemonic.Length).Trim();
         }
 
         #endregion Methods

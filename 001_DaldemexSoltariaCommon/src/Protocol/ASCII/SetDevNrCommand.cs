@@ -44,7 +44,7 @@ namespace Daldemex.Soltaria.Common.Protocol.ASCII
                 return null;
             }
             // Returns the mnemonic as the acknowledgement.
-            return rspStr.Substring(0, Mnemonic.Length).Trim();
+            return rspStr.Substring(match.Index, Mnemonic.Length).Trim();
         }
 
         #endregion Methods

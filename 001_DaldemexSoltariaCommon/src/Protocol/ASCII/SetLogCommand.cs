@@ -51,9 +51,8 @@ namespace Daldemex.Soltaria.Common.Protocol.ASCII
                 Utils.Logging.Warn(typeof(SetLogCommand).Name + " TryParse failed: " + rspStr);
                 return null;
             }
-            // Assumes the response starts with the mnemonic; any leading characters shift the
-            // result.
-            return rspStr.Substring(Mnemonic.Length).Trim();
+            // The level follows the mnemonic; characters before it are dropped.
+            return rspStr.Substring(match.Index + Mnemonic.Length).Trim();
         }
 
         #endregion Methods

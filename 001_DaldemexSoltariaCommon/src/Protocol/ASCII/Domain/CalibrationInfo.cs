@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace Daldemex.Soltaria.Common.Protocol.ASCII.Domain
 {
@@ -39,15 +40,16 @@ namespace Daldemex.Soltaria.Common.Protocol.ASCII.Domain
                 {
                     return string.Empty;
                 }
-                // Throws an index error if RawData has no comma.
-                return RawData.Split(delimiterChars)[deviationIndex];
+                // Empty if RawData has no comma.
+                return RawData.Split(delimiterChars).ElementAtOrDefault(deviationIndex) ?? string.Empty;
             }
         }
 
         public bool IsCalibrated()
         {
-            // The device reports "--" in the deviation when there is no calibration.
-            if(Deviation.Contains("--"))
+            // The device reports "--" in the deviation when there is no calibration, and an answer
+            // without a deviation is no calibration either.
+            if(string.IsNullOrEmpty(Deviation) || Deviation.Contains("--"))
             {
                 return false;
             }
@@ -95,8 +97,9 @@ namespace Daldemex.Soltaria.Common.Protocol.ASCII.Domain
                     ushort val;
 
                     // Skips the first six characters of the third field before reading the number;
-                    // any parse failure falls back to the default.
-                    if (ushort.TryParse(RawData.Split(delimiterChars)[vcoIndex].Substring(6).Trim(), out val))
+                    // a missing or short field and any parse failure fall back to the default.
+                    string vcoField = RawData.Split(delimiterChars).ElementAtOrDefault(vcoIndex) ?? string.Empty;
+                    if (vcoField.Length >= 6 && ushort.TryParse(vcoField.Substring(6).Trim(), out val))
                     {
                         return val;
                     }
