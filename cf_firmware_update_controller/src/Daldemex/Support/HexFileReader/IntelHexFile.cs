@@ -109,8 +109,7 @@ namespace Daldemex.Support.HexFileReader
             // lands there instead.
             byte[] arr = new byte[(line.Length - 1) / 2];
 
-            int i = 0;
-            i = 1;
+            int i = 1;
             // Hex pairs start after the colon at index 1, so pair at i goes to i / 2; for
             // ":0400...", chars 1-2 become arr[0].
             while (i < line.Length - (lineIncludesChecksum ? 2 : 0))
@@ -154,7 +153,7 @@ namespace Daldemex.Support.HexFileReader
                 // The 16-bit load offset from the record header; combined with _currentBaseAddress
                 // it gives the absolute address.
                 UInt32 addr = (UInt32)((byteArr[1] & 0xFF) << 8 | byteArr[2] & 0xFF);
-                RecordType recordType = (RecordType)Enum.ToObject(typeof(RecordType), byteArr[3]);
+                RecordType recordType = (RecordType)byteArr[3];
 
 
                 switch (recordType)
@@ -220,14 +219,14 @@ namespace Daldemex.Support.HexFileReader
 
                         addr = (UInt32)((byteArr[4] & 0xFF) << 8 | byteArr[5] & 0xFF);
                         // Type 04 sets bits 31..16 of the base, e.g. 0x0800 gives 0x08000000.
-                        _currentBaseAddress = (UInt32)(addr << 16);
+                        _currentBaseAddress = addr << 16;
 
                         break;
                     case RecordType.ExtendedSegmentAddress:
 
                         addr = (UInt32)((byteArr[4] & 0xFF) << 8 | byteArr[5] & 0xFF);
                         // Type 02 is a segment base multiplied by 16, e.g. 0x1000 gives 0x10000.
-                        _currentBaseAddress = (UInt32)(addr * 16);
+                        _currentBaseAddress = addr * 16;
 
                         break;
                     case RecordType.StartLinearAddress:
