@@ -311,7 +311,7 @@ namespace cf_firmware_update_controller
         public void SetCommunicator(Communication.ICommunicator communicator)
         {
             _communicator = communicator;
-            _bootloaderAPI = new StmUsartBootloader(this._communicator, 4000, 1);
+            _bootloaderAPI = new StmUsartBootloader(_communicator, 4000, 1);
         }
 
         protected virtual UInt32 CalculateChecksum(IntelHexFile.MemoryRegion region, int offset, UInt32 imageBaseAddress)
@@ -366,10 +366,10 @@ namespace cf_firmware_update_controller
             fwVersionBuilder.Append("V");
             // Year is printed in decimal and the month and minor in one hex digit each, e.g.
             // 0x000C0317 gives "V23.3C".
-            fwVersionBuilder.AppendFormat("{0:00}", (UInt32)GetFileFirmwareVersionYear(firmwareVersion));
+            fwVersionBuilder.AppendFormat("{0:00}", GetFileFirmwareVersionYear(firmwareVersion));
             fwVersionBuilder.Append(".");
-            fwVersionBuilder.AppendFormat("{0:X1}", (UInt32)GetFileFirmwareVersionMonth(firmwareVersion));
-            fwVersionBuilder.AppendFormat("{0:X1}", (UInt32)GetFileFirmwareVersionMinor(firmwareVersion));
+            fwVersionBuilder.AppendFormat("{0:X1}", GetFileFirmwareVersionMonth(firmwareVersion));
+            fwVersionBuilder.AppendFormat("{0:X1}", GetFileFirmwareVersionMinor(firmwareVersion));
 
             return fwVersionBuilder.ToString();
         }
@@ -406,7 +406,7 @@ namespace cf_firmware_update_controller
                 byte[] byteArr = new byte[4];
                 // Little-endian read; any out-of-range address yields 0 through the catch.
                 _ihf.ReadMemory(memAddress - firmwareBaseAddress, byteArr, 0, 4);
-                return (UInt32)BitConverter.ToUInt32(byteArr, 0);
+                return BitConverter.ToUInt32(byteArr, 0);
             }
             catch
             {

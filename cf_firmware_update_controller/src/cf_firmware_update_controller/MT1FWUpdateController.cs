@@ -74,14 +74,14 @@ namespace cf_firmware_update_controller
 
             // i is an offset inside the region. The CRC window is tested against i itself, which
             // assumes the region starts at the image base.
-            for (int i = offset; i < (int) (region.Size); i++)
+            for (int i = offset; i < region.Size; i++)
             {
                 // exclude checksum (4 byte)
                 if (!(i >= FIRMWARE_CRC_OFFSET) || !(i < FIRMWARE_CRC_OFFSET + FIRMWARE_CRC_LEN))
                 {
                     // Reads one byte at a time. The region start is turned into an image offset by
                     // subtracting imageBaseAddress, as ReadMemory expects.
-                    _ihf.ReadMemory((uint)((long)region.StartAddress + i - (long)imageBaseAddress), data, 0, 1U);
+                    _ihf.ReadMemory((uint)(region.StartAddress + i - imageBaseAddress), data, 0, 1U);
                     result = crc.Calculate(data[0]);
                 }
                 else
@@ -112,7 +112,7 @@ namespace cf_firmware_update_controller
                 using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
                 {
                     BinaryReader bf = new BinaryReader(fs);
-                    _ihf = new IntelHexFile(bf, FIRMWARE_IMAGE_BASE_ADDRESS, (uint)FIRMWARE_IMAGE_LENGTH);
+                    _ihf = new IntelHexFile(bf, FIRMWARE_IMAGE_BASE_ADDRESS, FIRMWARE_IMAGE_LENGTH);
 
                     _regions = _ihf.GetMemoryRegions();
                     // The MT1 image must form exactly one contiguous region. A size of at least 12
@@ -201,7 +201,7 @@ namespace cf_firmware_update_controller
                 for (offset = 0; offset + 256 <= length && success; offset += 256)
                 {
                     byte[] byteArray = new byte[256];
-                    uint startAddress = (uint)((long)region.StartAddress + offset);
+                    uint startAddress = region.StartAddress + offset;
                     if (progressReporter != null)
                         progressReporter.ReportProgress((int)((double)offset*100 / length), string.Format("0x{0:X}", startAddress));
                     _ihf.ReadMemory(startAddress - FIRMWARE_IMAGE_BASE_ADDRESS, byteArray, 0, 256);
@@ -212,7 +212,7 @@ namespace cf_firmware_update_controller
                 if (((length % 256) != 0) && success)
                 {
                     byte[] byteArray = new byte[length % 256];
-                    uint startAddress = (uint)((long)region.StartAddress + offset);
+                    uint startAddress = region.StartAddress + offset;
                     if (progressReporter != null)
                         progressReporter.ReportProgress((int)((double)offset * 100 / length), string.Format("0x{0:X}", startAddress));
                     _ihf.ReadMemory(startAddress - FIRMWARE_IMAGE_BASE_ADDRESS, byteArray, 0, length % 256);
@@ -240,7 +240,7 @@ namespace cf_firmware_update_controller
             byte[] rsp = _communicator.SendSync(Encoding.ASCII.GetBytes(FETCH_FIRMWARE_VERSION_COMMAND_STRING), 1, 4000, 10);
             if (rsp != null && rsp.Length >= 10)
             {
-                string s = System.Text.Encoding.ASCII.GetString(rsp);
+                string s = Encoding.ASCII.GetString(rsp);
                 // Takes the first 10-character window that starts with "NSF". Characters from
                 // index 4 on are formatted with a dot after the third of them, and CR and spaces
                 // are removed.

@@ -163,7 +163,7 @@ namespace cf_firmware_update_controller
                 for (offset = 0; offset + 256 <= length && success; offset += 256)
                 {
                     byte[] byteArray = new byte[256];
-                    uint startAddress = (uint)((long)region.StartAddress + offset);
+                    uint startAddress = region.StartAddress + offset;
                     if (progressReporter != null)
                         progressReporter.ReportProgress((int)((double)offset*100 / length), string.Format("0x{0:X}", startAddress));
                     _ihf.ReadMemory(startAddress - FIRMWARE_IMAGE_BASE_ADDRESS, byteArray, 0, 256);
@@ -175,7 +175,7 @@ namespace cf_firmware_update_controller
                 if (((length % 256) != 0) && success)
                 {
                     byte[] byteArray = new byte[length % 256];
-                    uint startAddress = (uint)((long)region.StartAddress + offset);
+                    uint startAddress = region.StartAddress + offset;
                     if (progressReporter != null)
                         progressReporter.ReportProgress((int)((double)offset * 100 / length), string.Format("0x{0:X}", startAddress));
                     _ihf.ReadMemory(startAddress - FIRMWARE_IMAGE_BASE_ADDRESS, byteArray, 0, length % 256);
