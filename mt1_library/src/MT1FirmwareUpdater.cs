@@ -85,12 +85,12 @@ namespace mt1_library
 
                         OnFirmwareUpdateStateChangedEvent(FETCHING_BOOTLOADER_VERSION);
 
-                        cf_stm_usart_bootloader.Model.StmBootloaderVersion arg = null;
+                        cf_stm_usart_bootloader.Model.StmBootloaderVersion bootloaderVersion = null;
 
                         try
                         {
-                            arg = _updateController.GetBootloaderVersion(false);
-                            if (arg == null)
+                            bootloaderVersion = _updateController.GetBootloaderVersion(false);
+                            if (bootloaderVersion == null)
                             {
                                 OnFirmwareUpdateStateChangedEvent(BOOTLOADER_NO_RESPONSE);
                                 Thread.Sleep(1000);
@@ -99,7 +99,7 @@ namespace mt1_library
                                 throw new FirmwareUpdateException("Bootloader did not respond");
                             }
 
-                            Daldemex.SoltaRia.Utils.Logging.Info("Bootloader responded with version " + arg.ToString());
+                            Daldemex.SoltaRia.Utils.Logging.Info("Bootloader responded with version " + bootloaderVersion.ToString());
                         }
                         catch (Exception ex) when (!(ex is FirmwareUpdateException))
                         {
@@ -110,7 +110,7 @@ namespace mt1_library
                         }
 
                         OnFirmwareUpdateProgressChangedEvent(MT1_PROGRESS_BOOTLOADER_SWTICHED);
-                        OnFirmwareUpdateStateChangedEvent(BOOTLOADER_VERSION + arg.ToString());
+                        OnFirmwareUpdateStateChangedEvent(BOOTLOADER_VERSION + bootloaderVersion.ToString());
 
                         if (_bwUpdate.CancellationPending)
                         {
@@ -125,8 +125,7 @@ namespace mt1_library
 
                         try
                         {
-                            bool flag = _updateController.ErasePages(MT1_START_OF_SECOND_BANK, MT1_MAX_NUM_OF_PAGES_FOR_FW);
-                            if (!flag)
+                            if (!_updateController.ErasePages(MT1_START_OF_SECOND_BANK, MT1_MAX_NUM_OF_PAGES_FOR_FW))
                             {
                                 Daldemex.SoltaRia.Utils.Logging.Debug("Erase pages failed!");
                                 OnFirmwareUpdateStateChangedEvent(ERASING_MEMORY_FAILED);
@@ -184,14 +183,14 @@ namespace mt1_library
                         // minor as one hex digit each. For example, year 21, month 10, minor 3
                         // gives "V21.A3".
                         uint fileFirmwareVersion = _updateController.GetFileFirmwareVersion();
-                        StringBuilder builder2 = new StringBuilder();                        
-                        builder2.Append("V");
-                        builder2.Append(_updateController.GetFileFirmwareVersionYear(fileFirmwareVersion));
-                        builder2.Append(".");
-                        builder2.AppendFormat("{0:X1}", _updateController.GetFileFirmwareVersionMonth(fileFirmwareVersion));
-                        builder2.AppendFormat("{0:X1}", _updateController.GetFileFirmwareVersionMinor(fileFirmwareVersion));             
-                        Daldemex.SoltaRia.Utils.Logging.Info("New version is " + builder2.ToString()); 
-                        OnFirmwareUpdateFinishedEvent(builder2.ToString());
+                        StringBuilder versionBuilder = new StringBuilder();                        
+                        versionBuilder.Append("V");
+                        versionBuilder.Append(_updateController.GetFileFirmwareVersionYear(fileFirmwareVersion));
+                        versionBuilder.Append(".");
+                        versionBuilder.AppendFormat("{0:X1}", _updateController.GetFileFirmwareVersionMonth(fileFirmwareVersion));
+                        versionBuilder.AppendFormat("{0:X1}", _updateController.GetFileFirmwareVersionMinor(fileFirmwareVersion));             
+                        Daldemex.SoltaRia.Utils.Logging.Info("New version is " + versionBuilder.ToString()); 
+                        OnFirmwareUpdateFinishedEvent(versionBuilder.ToString());
                     }
 
                     // This is reached on success and also when parsing fails. A parse failure ends
