@@ -8,7 +8,6 @@ using System.Threading;
 namespace cf_firmware_update_controller
 {
     using Daldemex.SoltaRia.Utils;
-    using System.Threading;
     /// <summary>
     /// Firware updater for the OptiDevice (OptiPlusPlus)
     /// 
@@ -24,11 +23,11 @@ namespace cf_firmware_update_controller
         /// Fixed progress marks for the steps before writing. Writing then fills the range from 15
         /// to 100.
         /// </summary>
-        private const int TIMER_MODULE_PROGRESS_50MS_BASE = 5;
+        private const int OPTI_PROGRESS_BOOTLOADER_SWITCH = 5;
 
-        private const int TIMER_MODULE_PROGRESS_20MS_BASE = 10;
+        private const int OPTI_PROGRESS_BOOTLOADER_VERSION = 10;
 
-        private const int TIMER_MODULE_PROGRESS_INPUT_BASE = 15;
+        private const int OPTI_PROGRESS_MEMORY_ERASED = 15;
 
         #region Constructor
         public OptiFirmwareUpdater(FWUpdateController fwUpdateController) 
@@ -59,7 +58,7 @@ namespace cf_firmware_update_controller
 
                         /* switch to bootloader */
                         OnFirmwareUpdateStateChangedEvent(SWTCHING_TO_BOOTLOADER);
-                        OnFirmwareUpdateProgressChangedEvent(TIMER_MODULE_PROGRESS_50MS_BASE);
+                        OnFirmwareUpdateProgressChangedEvent(OPTI_PROGRESS_BOOTLOADER_SWITCH);
 
                         // Send Standard Detector Baudrate
                         _updateController.SendBaudrateDetector();
@@ -85,7 +84,7 @@ namespace cf_firmware_update_controller
                             _updateController?.Disconnect();
                             throw new FirmwareUpdateException("Getting bootloader version failed");
                         }
-                        OnFirmwareUpdateProgressChangedEvent(TIMER_MODULE_PROGRESS_20MS_BASE);
+                        OnFirmwareUpdateProgressChangedEvent(OPTI_PROGRESS_BOOTLOADER_VERSION);
                         OnFirmwareUpdateStateChangedEvent(BOOTLOADER_VERSION + stmBl.ToString());
                         Thread.Sleep(400);
 
@@ -118,7 +117,7 @@ namespace cf_firmware_update_controller
                             throw new FirmwareUpdateException("Erase memory not possible");
                         }
                         Thread.Sleep(100);
-                        OnFirmwareUpdateProgressChangedEvent(TIMER_MODULE_PROGRESS_INPUT_BASE);
+                        OnFirmwareUpdateProgressChangedEvent(OPTI_PROGRESS_MEMORY_ERASED);
                         OnFirmwareUpdateStateChangedEvent(WRITING_FIRMWARE);
 
                         if (!_updateController.UploadFirmwareCode(includeBootloader, this))
@@ -168,7 +167,7 @@ namespace cf_firmware_update_controller
         {
             
             int deviceUpdatePercent = (int) (0.85*progress);
-            deviceUpdatePercent = deviceUpdatePercent + TIMER_MODULE_PROGRESS_INPUT_BASE;
+            deviceUpdatePercent = deviceUpdatePercent + OPTI_PROGRESS_MEMORY_ERASED;
             OnFirmwareUpdateProgressChangedEvent(deviceUpdatePercent);
         }
         #endregion
