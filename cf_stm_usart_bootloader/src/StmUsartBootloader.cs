@@ -405,11 +405,11 @@ namespace cf_stm_usart_bootloader
             {
                 Daldemex.SoltaRia.Utils.Logging.Debug("Write memory at address " + startAddress.ToString("X"));
 
-                byte[] command = _transport.SendSync(StmCommand.WRITE_MEMORY_COMMAND.ToCommand(), NumOfSends, 20, numOfExpectedAnsBytes: ACK_RSP_SIZE);
+                byte[] response = _transport.SendSync(StmCommand.WRITE_MEMORY_COMMAND.ToCommand(), NumOfSends, 20, numOfExpectedAnsBytes: ACK_RSP_SIZE);
 
-                Daldemex.SoltaRia.Utils.Logging.Debug("Resonse " + BitConverter.ToString(command ?? new byte[0]));
+                Daldemex.SoltaRia.Utils.Logging.Debug("Resonse " + BitConverter.ToString(response ?? new byte[0]));
 
-                if (!CheckAck(command, 0))
+                if (!CheckAck(response, 0))
                 {
                     // return error
                     return false;
@@ -437,11 +437,11 @@ namespace cf_stm_usart_bootloader
                 // mixed in as well.
                 checksum ^= numOfBytesToWrite;
 
-                byte[] data2 = { checksum };
+                byte[] checksumBytes = { checksum };
 
                 // A single send with 100 ms of waiting leaves time for the flash write to finish
                 // before the ACK arrives.
-                byte[] result = _transport.SendSync(data2, 1, 100, numOfExpectedAnsBytes: ACK_RSP_SIZE);
+                byte[] result = _transport.SendSync(checksumBytes, 1, 100, numOfExpectedAnsBytes: ACK_RSP_SIZE);
 
                 Daldemex.SoltaRia.Utils.Logging.Debug("Response of sending data " + BitConverter.ToString(result ?? new byte[0]));
 
@@ -590,9 +590,9 @@ namespace cf_stm_usart_bootloader
                 // These protection commands pass 1 as the minimum wait time and 20 as the expected
                 // answer size, unlike the other commands, which wait DEFAULT_WAIT_TIME for one
                 // byte.
-                byte[] command = _transport.SendSync(StmCommand.WRITE_PROTECT_COMMAND.ToCommand(), NumOfSends, 1, 20);
+                byte[] result = _transport.SendSync(StmCommand.WRITE_PROTECT_COMMAND.ToCommand(), NumOfSends, 1, 20);
 
-                if (!CheckAck(command, 0))
+                if (!CheckAck(result, 0))
                 {
                     // return error
                     return false;
@@ -613,9 +613,9 @@ namespace cf_stm_usart_bootloader
 
                 writeProtect[writeProtect.Length - 1] = checksum;
 
-                command = _transport.SendSync(writeProtect, NumOfSends, 1, 20);
+                result = _transport.SendSync(writeProtect, NumOfSends, 1, 20);
 
-                return CheckAck(command, 0);
+                return CheckAck(result, 0);
             }
         }
 
@@ -627,8 +627,8 @@ namespace cf_stm_usart_bootloader
         {
             lock (_syncLock)
             {
-                byte[] command = _transport.SendSync(StmCommand.WRITE_UNPROTECT_COMMAND.ToCommand(), NumOfSends, 1, 20);
-                return CheckAck(command, 0);
+                byte[] result = _transport.SendSync(StmCommand.WRITE_UNPROTECT_COMMAND.ToCommand(), NumOfSends, 1, 20);
+                return CheckAck(result, 0);
             }
         }
 
@@ -640,8 +640,8 @@ namespace cf_stm_usart_bootloader
         {
             lock (_syncLock)
             {
-                byte[] command = _transport.SendSync(StmCommand.READOUT_PROTECT_COMMAND.ToCommand(), NumOfSends, 1, 20);
-                return CheckAck(command, 0);
+                byte[] result = _transport.SendSync(StmCommand.READOUT_PROTECT_COMMAND.ToCommand(), NumOfSends, 1, 20);
+                return CheckAck(result, 0);
             }
         }
 
@@ -653,8 +653,8 @@ namespace cf_stm_usart_bootloader
         {
             lock (_syncLock)
             {
-                byte[] command = _transport.SendSync(StmCommand.READOUT_UNPROTECT_COMMAND.ToCommand(), NumOfSends, 1, 20);
-                return CheckAck(command, 0);
+                byte[] result = _transport.SendSync(StmCommand.READOUT_UNPROTECT_COMMAND.ToCommand(), NumOfSends, 1, 20);
+                return CheckAck(result, 0);
             }
         }
         
