@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Windows.Controls;
+using Daldemex.Soltaria.Common.Protocol.ASCII;
 
 namespace Daldemex.Soltaria.Common.View
 {
@@ -12,7 +13,7 @@ namespace Daldemex.Soltaria.Common.View
         /// <summary>
         /// May only contain numbers
         /// </summary>
-        private const string SERIAL_NUMBER_REGEX = "(\\d){19}$";
+        private const string ICCID_REGEX = "(\\d){19}$";
 
         /// <summary>
         /// Validation method
@@ -38,10 +39,10 @@ namespace Daldemex.Soltaria.Common.View
         /// <returns>validationresult</returns>
         protected ValidationResult BasicValidation(string iccid)
         {
-            var regex = new Regex(SERIAL_NUMBER_REGEX);
+            var regex = new Regex(ICCID_REGEX);
             // The pattern is anchored only at the end, so the length check of 19 is what rules out
             // leading characters.
-            if (string.IsNullOrWhiteSpace(iccid) || !regex.IsMatch(iccid) || iccid.Length != 19)
+            if (string.IsNullOrWhiteSpace(iccid) || !regex.IsMatch(iccid) || iccid.Length != GetICCIDCommand.ICCID_LEN)
             {
                 return new ValidationResult(false, "Incorrect ICCID must be a number with 19 digits");
             }
