@@ -142,7 +142,7 @@ namespace Daldemex.Soltaria.Common.Communication
             }
             catch (Exception ex)
             {
-                Daldemex.SoltaRia.Utils.Logging.Error(ex, "");
+                Utils.Logging.Error(ex, "");
             }
             return String.Empty;
         }
@@ -280,9 +280,8 @@ namespace Daldemex.Soltaria.Common.Communication
                 {
                     // Includes the delimiter and everything since the last reset, so callers trim
                     // it themselves.
-                    string str = Encoding.ASCII.GetString(_receiveBuffer, 0, _receiveBufferOffset);
                     //only framing of \r\n --> so we do not need to remove the leading and traling
-                    _receivedString = str;
+                    _receivedString = Encoding.ASCII.GetString(_receiveBuffer, 0, _receiveBufferOffset);
                 }
             }
             Utils.Logging.Debug("Received string=" + Encoding.ASCII.GetString(_receiveBuffer, 0, _receiveBufferOffset));
