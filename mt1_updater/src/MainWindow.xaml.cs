@@ -485,8 +485,7 @@ namespace mt1_updater
         private string GetTitleText()
         {
             var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-            var title = $"{"Firmware updater"} V{version.Major}.{version.Minor}.{version.Build}.{version.Revision}";
-            return title;
+            return $"Firmware updater V{version.Major}.{version.Minor}.{version.Build}.{version.Revision}";
         }
 
         private void _controller_USBDeviceDisconnectedEvent(object sender, USBDisconnectedArgs args)
