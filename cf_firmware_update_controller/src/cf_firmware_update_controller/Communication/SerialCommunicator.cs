@@ -245,7 +245,7 @@ namespace cf_firmware_update_controller.Communication
                         Daldemex.SoltaRia.Utils.Logging.Debug("Send bytes sync via serial: " + BitConverter.ToString(data));
                         if(!_syncCommandsSem.WaitOne(50)) // wait a little bit until receive event is over
                         {
-                            Daldemex.SoltaRia.Utils.Logging.Info("Sending sync timeout happened");;
+                            Daldemex.SoltaRia.Utils.Logging.Info("Sending sync timeout happened");
                         }
                         numOfSends--;
                     }
